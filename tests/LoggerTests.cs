@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-using Quest.Windows.Utils;
 using Xunit;
 
 namespace Quest.Windows.Utils.Tests
@@ -58,13 +57,16 @@ namespace Quest.Windows.Utils.Tests
                 ((Button)form.Controls["button1"]).PerformClick();
 
                 string type = null;
+                bool detailsShown = false;
                 TestLog.WithDialog(((Button)form.Controls["button2"]).PerformClick, dlg =>
                 {
                     type = dlg.Controls["m_lblExeptionType"].Text;
+                    detailsShown = dlg.Controls["m_txtDesription"].Visible;
                     ((Button)dlg.Controls["btnIgnore"]).PerformClick();
                 });
 
                 Assert.Equal("System.ApplicationException", type);
+                Assert.True(detailsShown);
                 Assert.EndsWith("; LoggerTests; ; Error; System.ApplicationException: hello", TestLog.LastLine());
             }
         }
