@@ -814,23 +814,25 @@ namespace Quest.Windows.Utils
             }
 			try
 			{
-                FileStream fs = File.Open(l_LogFileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-                StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.Unicode);
-				if (Message.Length == 0) 
-				{
-					sw.WriteLine(String.Empty);
-				}
-				
-				else 
-				{
-					String Line = DateTime.Now.ToString() + "; " + 
-						m_appName + "; " +
-						UnitName.Replace(';', ',').Replace("\n", " ") + "; " + 
-						Level.ToString() + "; " + 
-						Message.Replace(';', ',').Replace("\n", " ").Replace("\r", " ");
-					sw.WriteLine(Line);
-				}
-				sw.Close();
+                using (FileStream fs = File.Open(l_LogFileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                using (StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.Unicode))
+                {
+					if (Message.Length == 0) 
+					{
+						sw.WriteLine(String.Empty);
+					}
+					
+					else 
+					{
+						String Line = DateTime.Now.ToString() + "; " + 
+							m_appName + "; " +
+							UnitName.Replace(';', ',').Replace("\n", " ") + "; " + 
+							Level.ToString() + "; " + 
+							Message.Replace(';', ',').Replace("\n", " ").Replace("\r", " ");
+						sw.WriteLine(Line);
+					}
+					sw.Close();
+                }
 			}
 			catch(Exception)
 			{

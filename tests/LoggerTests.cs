@@ -88,6 +88,10 @@ namespace Quest.Windows.Utils.Tests
             Assert.EndsWith("; LoggerTests; ; Error; failed", TestLog.LastLine());
             l.Write(new InvalidOperationException("quiet"));
             Assert.EndsWith("; Error; System.InvalidOperationException: quiet", TestLog.LastLine());
+
+            // A write that fails midway leaves the log file closed.
+            l.WriteError(null);
+            File.Open(TestLog.FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]
