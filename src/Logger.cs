@@ -92,13 +92,13 @@ namespace Quest.Windows.Utils
         /// Logger instatiation
         /// </summary>
         /// <param name="AppName">Application Name for logfile</param>
-        /// <param name="BuildNumber">LogFileName to use</param>
+        /// <param name="LogFileName">LogFileName to use</param>
         /// <returns>The Logger object</returns>
-        public static Logger New(string AppName, string BuildNumber)
+        public static Logger New(string AppName, string LogFileName)
         {
             if(s_logger == null)
             {
-                s_logger = new Logger(AppName, BuildNumber);
+                s_logger = new Logger(AppName, LogFileName);
             }
             return s_logger;
         }
